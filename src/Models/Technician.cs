@@ -2,15 +2,6 @@ using System.ComponentModel.DataAnnotations;
 
 namespace ValvoDex.Models;
 
-/// <summary>
-/// The stored numeric values are persisted, so existing members must keep their numbers.
-/// </summary>
-public enum TechnicianRole
-{
-    Technician = 0,
-    Admin = 1
-}
-
 public class Technician
 {
     public int Id { get; set; }

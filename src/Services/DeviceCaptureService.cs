@@ -99,12 +99,12 @@ public class DeviceCaptureService
                 : BootloaderStatus.Unknown;
 
         // "which su" prints a path only when an su binary is found. Test-keys builds also count as
-        // rooted. A failed command yields "" and so NotRooted.
+        // rooted. A failed command yields "" and so Clean.
         var su = (await SafeShell(serial, "which su", log)).Trim();
         var buildTags = P("ro.build.tags") ?? "";
         cap.RootStatus = (!string.IsNullOrWhiteSpace(su) && su.Contains("su"))
                          || buildTags.Contains("test-keys")
-                         ? RootStatus.Rooted : RootStatus.NotRooted;
+                         ? RootStatus.Rooted : RootStatus.Clean;
 
         // ---- RAM ----
         var mem = await SafeShell(serial, "cat /proc/meminfo", log);
@@ -324,4 +324,45 @@ public class DeviceCaptureService
     /// </summary>
     private static string Join(string sep, params string?[] parts) =>
         string.Join(sep, parts.Where(p => !string.IsNullOrWhiteSpace(p)));
+}
+
+/// <summary>
+/// Outcome of a detect: DeviceReady with the capture, or only a message saying what is wrong.
+/// </summary>
+public class DetectResult
+{
+    public bool DeviceReady { get; set; }
+    public CapturedDevice? Device { get; set; }
+    public string? AdbSerial { get; set; }
+    public string Message { get; set; } = "";
+}
+
+/// <summary>Identity, security and battery values read from the phone; null means not read.</summary>
+public class CapturedDevice
+{
+    public string? Brand { get; set; }
+    public string? Model { get; set; }
+    public string? AndroidVersion { get; set; }
+    public string? SecurityPatch { get; set; }
+    public string? SerialNumber { get; set; }
+    public string? CpuInfo { get; set; }
+    public BootloaderStatus BootloaderStatus { get; set; } = BootloaderStatus.Unknown;
+    public RootStatus RootStatus { get; set; } = RootStatus.Unknown;
+    public int? RamMb { get; set; }
+    public long? StorageMb { get; set; }
+    public int? BatteryLevel { get; set; }
+    public double? BatteryTempC { get; set; }
+    public int? BatteryVoltageMv { get; set; }
+    public string? BatteryHealth { get; set; }
+    public string? BatteryStatus { get; set; }
+    public string? ImeiPrimary { get; set; }
+    public string? ImeiSecondary { get; set; }
+    public string? KnoxWarrantyBit { get; set; }
+    public int? BatteryCycleCount { get; set; }
+    public int? BatteryHealthPct { get; set; }
+    public string? AccountStatus { get; set; }
+    public string? SimInfo { get; set; }
+    public string? NetworkLock { get; set; }
+    public string? ThermalSummary { get; set; }
+    public string? Notes { get; set; }
 }

@@ -257,13 +257,14 @@ namespace QuestPDF.Drawing
     {
         private sealed record Word(string Text, XFont Font, XColor Color, double Width, double Trimmed);
 
+        private static Word Measure(Ctx ctx, string text, XFont font, XColor color) =>
+            new(text, font, color, ctx.Measure.MeasureString(text, font).Width, ctx.Measure.MeasureString(text.TrimEnd(), font).Width);
+
         private List<Word> Words(Ctx ctx) => spans.SelectMany(span =>
         {
             var style = span.Style.Over(ctx.Defaults);
-            var font = ctx.Font(style);
-            var color = Ctx.Color(style.Color);
-            return Regex.Matches(span.Text, @"\S+\s*|\s+").Select(m => new Word(m.Value, font, color,
-                ctx.Measure.MeasureString(m.Value, font).Width, ctx.Measure.MeasureString(m.Value.TrimEnd(), font).Width));
+            var (font, color) = (ctx.Font(style), Ctx.Color(style.Color));
+            return Regex.Matches(span.Text, @"\S+\s*|\s+").Select(m => Measure(ctx, m.Value, font, color));
         }).ToList();
 
         internal override double NaturalWidth(Ctx ctx)
@@ -276,27 +277,19 @@ namespace QuestPDF.Drawing
         {
             var lines = new List<List<(Word Word, double X)>> { new() };
             double x = 0;
-            var queue = new Queue<Word>(Words(ctx));
-            while (queue.Count > 0)
+            var words = Words(ctx);
+            for (int i = 0; i < words.Count; i++)
             {
-                var w = queue.Dequeue();
+                var w = words[i];
                 if (x > 0 && x + w.Trimmed > width + 0.01) { lines.Add(new()); x = 0; }
                 if (x == 0 && w.Trimmed > width + 0.01 && w.Text.Length > 1)
                 {
-                    // A word wider than the line is cut at the last character that still fits.
+                    // A word wider than the line is cut after the last character that still fits;
+                    // the rest goes on the next line.
                     var n = w.Text.Length - 1;
                     while (n > 1 && ctx.Measure.MeasureString(w.Text[..n], w.Font).Width > width) n--;
-                    var (head, tail) = (w.Text[..n], w.Text[n..]);
-                    var measured = ctx.Measure.MeasureString(head, w.Font).Width;
-                    lines[^1].Add((w with { Text = head, Width = measured, Trimmed = measured }, 0));
-                    lines.Add(new());
-                    queue = new Queue<Word>(queue.Prepend(w with
-                    {
-                        Text = tail,
-                        Width = ctx.Measure.MeasureString(tail, w.Font).Width,
-                        Trimmed = ctx.Measure.MeasureString(tail.TrimEnd(), w.Font).Width,
-                    }));
-                    continue;
+                    words.Insert(i + 1, Measure(ctx, w.Text[n..], w.Font, w.Color));
+                    w = Measure(ctx, w.Text[..n], w.Font, w.Color);
                 }
                 lines[^1].Add((w, x));
                 x += w.Width;

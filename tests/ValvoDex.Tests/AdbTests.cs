@@ -1,5 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using ValvoDex.Data;
 using ValvoDex.Models;
 using ValvoDex.Services;
 using ValvoDex.ViewModels;
@@ -113,7 +111,7 @@ public class AdbTests
         Assert.Equal("2 camera photo(s) pulled and attached.", await vm.PullCameraPhotosAsync());
 
         Assert.Equal("2 photos attached", vm.PhotoText);
-        using var db = TestApp.Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        using var db = TestData.Db();
         var files = db.Attachments.Where(a => a.OwnerType == "inspection" && a.OwnerId == id).ToList();
         Assert.All(files, a => { Assert.Equal("camera", a.Label); Assert.True(File.Exists(a.FilePath)); });
 

@@ -1,5 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using ValvoDex.Data;
 using ValvoDex.Models;
 using ValvoDex.Services;
 using ValvoDex.ViewModels;
@@ -9,8 +7,6 @@ namespace ValvoDex.Tests;
 
 public class AppTests
 {
-    private static AppDbContext Db() => TestApp.Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
-
     [Fact]
     public void Login_takes_the_seeded_admin_and_refuses_a_wrong_password()
     {
@@ -20,7 +16,7 @@ public class AppTests
 
         Assert.NotNull(admin);
         Assert.Equal(TechnicianRole.Admin, admin.Role);
-        Assert.NotNull(Db().Technicians.Single(t => t.Username == "admin").LastLoginAt);
+        Assert.NotNull(TestData.Db().Technicians.Single(t => t.Username == "admin").LastLoginAt);
         Assert.Null(auth.Login("admin", "admin124"));
         Assert.Null(auth.Login("nobody", "admin123"));
     }
@@ -44,12 +40,12 @@ public class AppTests
         // App took today's backup at start, so the automatic one is not taken twice.
         Assert.Null(backups.AutoBackupDaily());
         var backup = backups.CreateBackup();
-        var customers = Db().Customers.Count();
-        using (var db = Db()) { db.Customers.Add(new Customer { FullName = "After the backup" }); db.SaveChanges(); }
+        var customers = TestData.Db().Customers.Count();
+        using (var db = TestData.Db()) { db.Customers.Add(new Customer { FullName = "After the backup" }); db.SaveChanges(); }
 
         backups.RestoreFrom(backup);
 
-        Assert.Equal(customers, Db().Customers.Count());
+        Assert.Equal(customers, TestData.Db().Customers.Count());
         Assert.NotEmpty(Directory.GetFiles(backups.BackupDir, "prerestore_*.db"));
         Assert.Contains(backups.ListBackups(), f => f.FullName == backup);
         Assert.Throws<FileNotFoundException>(() => backups.RestoreFrom(Path.Combine(backups.BackupDir, "missing.db")));
@@ -71,9 +67,9 @@ public class AppTests
         Assert.Equal("Physical condition saved.", vm.SavePhysical());
         Assert.Equal(("Damaged", "Minor wear", "Good"), (vm.Physical[0].Condition, vm.Physical[1].Condition, vm.Physical[2].Condition));
         Assert.Equal(12, vm.Results.Count);
-        Assert.Equal(TestResult.Fail, Db().InspectionResults.Single(r => r.InspectionId == id && r.TestKey == "screen").Result);
+        Assert.Equal(TestResult.Fail, TestData.Db().InspectionResults.Single(r => r.InspectionId == id && r.TestKey == "screen").Result);
         vm.SavePhysical();
-        Assert.Equal(12, Db().InspectionResults.Count(r => r.InspectionId == id));
+        Assert.Equal(12, TestData.Db().InspectionResults.Count(r => r.InspectionId == id));
 
         vm.AddPhotos(TestData.SamplePhotos().Append("/no/such/photo.jpg"));
         Assert.Equal("2 photos attached", vm.PhotoText);

@@ -14,11 +14,9 @@ public class InspectionTests
 {
     public InspectionTests() => TestApp.UsePhone(TestApp.SamplePhone);
 
-    private static AppDbContext Db() => TestApp.Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
-
     private static string Words(UglyToad.PdfPig.Content.Page page) => string.Join(" ", page.GetWords().Select(w => w.Text));
 
-    private static int AdminId() { using var db = Db(); return db.Technicians.Single(t => t.Username == "admin").Id; }
+    private static int AdminId() { using var db = TestData.Db(); return db.Technicians.Single(t => t.Username == "admin").Id; }
 
     /// <summary>Detect, run tests and save, as the new-inspection window does.</summary>
     private static async Task<(int id, bool ran, int tests, string? grade)> InspectSamplePhone()
@@ -37,7 +35,7 @@ public class InspectionTests
         Assert.True(ran);
         Assert.Equal(12, tests);
         Assert.Equal("B", grade);
-        using var db = Db();
+        using var db = TestData.Db();
         var insp = db.Inspections.Include(i => i.Device).Include(i => i.Results).Include(i => i.StressTests)
             .Include(i => i.FaultPredictions).Single(i => i.Id == id);
         Assert.Equal((InspectionStatus.Completed, "full"), (insp.Status, insp.InspectionType));
@@ -62,7 +60,7 @@ public class InspectionTests
     public async Task Saving_without_tests_keeps_it_in_progress_and_updates_the_device_of_the_same_imei()
     {
         await InspectSamplePhone();
-        var devices = Db().Devices.Count();
+        var devices = TestData.Db().Devices.Count();
         var vm = TestApp.Get<NewInspectionViewModel>();
         await vm.DetectAsync();
         vm.Model = "Galaxy S21";
@@ -72,7 +70,7 @@ public class InspectionTests
         Assert.False(ran);
         Assert.Equal(0, tests);
         Assert.Null(grade);
-        using var db = Db();
+        using var db = TestData.Db();
         var insp = db.Inspections.Include(i => i.Device).Single(i => i.Id == id);
         Assert.Equal(InspectionStatus.InProgress, insp.Status);
         Assert.Null(insp.OverallHealthScore);
@@ -101,7 +99,7 @@ public class InspectionTests
         var detail = TestApp.Get<InspectionDetailViewModel>();
         detail.Load(id);
         detail.AddPhotos(TestData.SamplePhotos());
-        var number = $"RVX-{DateTime.UtcNow:yyyy}-{Db().Certificates.Count() + 1:D6}";
+        var number = $"RVX-{DateTime.UtcNow:yyyy}-{TestData.Db().Certificates.Count() + 1:D6}";
         var certs = TestApp.Get<CertificateService>();
 
         var pdf = certs.GenerateCertificate(id);
@@ -116,7 +114,7 @@ public class InspectionTests
                          "Front camera", "Fail", "Signal strength", "Warning", "Device overheating under load", "Scan to verify" })
                 Assert.Contains(expected, text);
         }
-        using (var db = Db())
+        using (var db = TestData.Db())
         {
             var cert = db.Certificates.Single(c => c.InspectionId == id);
             Assert.Equal((number, "B", 81.1), (cert.CertificateNumber, cert.Grade, cert.HealthScore));
@@ -135,7 +133,7 @@ public class InspectionTests
     public void Certificate_of_a_long_inspection_flows_onto_more_pages()
     {
         var id = TestData.AddInspection();
-        using (var db = Db())
+        using (var db = TestData.Db())
         {
             for (int i = 0; i < 80; i++)
                 db.InspectionResults.Add(new InspectionResult { InspectionId = id, Category = TestCategory.Sensor, TestKey = $"s{i:D2}", TestLabel = $"Sensor {i:D2}", Result = TestResult.Pass });

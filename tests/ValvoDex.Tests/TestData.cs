@@ -6,10 +6,12 @@ namespace ValvoDex.Tests;
 
 public static class TestData
 {
+    public static AppDbContext Db() => TestApp.Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
+
     /// <summary>A bare inspection of a new device, for jobs that start from one.</summary>
     public static int AddInspection()
     {
-        using var db = TestApp.Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        using var db = Db();
         var insp = new Inspection { Device = new Device { Brand = "Test", Model = "Phone" }, InspectionType = "full" };
         db.Inspections.Add(insp);
         db.SaveChanges();

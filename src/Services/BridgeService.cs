@@ -63,7 +63,7 @@ public class BridgeService
                 if (type == "result") run.Results.Add(ToResult(e));
                 else if (type == "stress") run.StressTests.Add(ToStress(e));
                 else if (type == "info" && e.TryGetProperty("key", out var k))
-                    log?.Invoke($"info: {k.GetString()} = {e.GetProperty("value").GetString()}");
+                    log?.Invoke($"info: {k} = {(e.TryGetProperty("value", out var v) ? v.ToString() : "")}");
             }
 
             log?.Invoke($"Received {run.Results.Count} test results, {run.StressTests.Count} stress test(s).");
@@ -121,7 +121,8 @@ public class BridgeService
                                  && th.ValueKind == JsonValueKind.True,
         };
         // Each metric is set only when present as a JSON number; otherwise it keeps its default.
-        if (e.TryGetProperty("duration_seconds", out var d) && d.ValueKind == JsonValueKind.Number) st.DurationSeconds = d.GetInt32();
+        // A fractional duration is rounded to whole seconds.
+        if (e.TryGetProperty("duration_seconds", out var d) && d.ValueKind == JsonValueKind.Number) st.DurationSeconds = (int)Math.Round(d.GetDouble());
         if (e.TryGetProperty("max_temp_c", out var mt) && mt.ValueKind == JsonValueKind.Number) st.MaxTempC = mt.GetDouble();
         if (e.TryGetProperty("min_temp_c", out var mint) && mint.ValueKind == JsonValueKind.Number) st.MinTempC = mint.GetDouble();
         if (e.TryGetProperty("avg_temp_c", out var at) && at.ValueKind == JsonValueKind.Number) st.AvgTempC = at.GetDouble();

@@ -55,8 +55,13 @@ public class CertificateService
         string payload = JsonSerializer.Serialize(payloadObj);
         // The signature covers exactly the serialized JSON string, so a verifier must check the
         // same bytes; changing property names, their order or the date format changes every
-        // signature. When no key is configured, the fixed fallback key is used.
-        string signature = Sign(payload, settings?.CertSigningKey ?? "jalvatec-default-key");
+        // signature. When no key is configured, a random one is made and saved with the settings.
+        if (string.IsNullOrEmpty(settings?.CertSigningKey))
+        {
+            settings ??= db.AppSettings.Add(new AppSetting { Id = 1 }).Entity;
+            settings.CertSigningKey = Guid.NewGuid().ToString("N");
+        }
+        string signature = Sign(payload, settings.CertSigningKey);
         // The QR text is the JSON followed by "|sig=" and the uppercase hex HMAC, so a reader
         // splits on the last "|sig=" to separate payload from signature.
         byte[] qrPng = MakeQr(payload + "|sig=" + signature);

@@ -130,9 +130,10 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
     }
 
     /// <summary>Copies picked photo/file paths into app storage and attaches them to the inspection.</summary>
-    public void AddPhotos(IEnumerable<string> paths, string label = "physical")
+    public int AddPhotos(IEnumerable<string> paths, string label = "physical")
     {
         using var db = _factory.CreateDbContext();
+        int added = 0;
         var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex", "attachments", InspectionId.ToString());
         System.IO.Directory.CreateDirectory(dir);
         foreach (var src in paths)
@@ -152,6 +153,7 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
                     MimeType = "image",
                     FileSize = new System.IO.FileInfo(dest).Length
                 });
+                added++;
             }
             catch { /* skip files we cannot copy */ }
         }
@@ -159,6 +161,7 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
         // The count is re-queried rather than incremented, so it also reflects photos attached
         // earlier or from other calls.
         PhotoText = $"{db.Attachments.Count(a => a.OwnerType == "inspection" && a.OwnerId == InspectionId)} photos attached";
+        return added;
     }
 
     /// <summary>Pulls any camera photos the on-device app saved and attaches them.</summary>
@@ -170,26 +173,33 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
         var target = devices.FirstOrDefault(d => d.State == "device");
         if (target == null) return "No phone connected. Plug it in (USB debugging) and retry.";
 
-        // Pulled files land in a fresh per-call temp folder, so photos from an earlier pull are
-        // never picked up twice and the filename filter below only sees this pull.
+        // Pulled files land in a fresh per-call temp folder, so the filename filter below only sees
+        // this pull; photos left on the phone from an earlier pull are pulled again.
         var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jalvatec_cam_" + Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(tmp);
         const string remote = "/sdcard/Android/data/cc.jalvatec.inspector/files/Pictures/";
         // Quotes are stripped from the serial because it is embedded inside a quoted argument; a
         // stray quote would split the ADB command line.
         var serial = (target.Serial ?? "").Replace("\"", "");
-        try { await _adb.RunAsync($"-s \"{serial}\" pull \"{remote}\" \"{tmp}\"", 30000); }
-        catch (Exception ex) { return "Pull failed: " + ex.Message; }
+        try
+        {
+            try { await _adb.RunAsync($"-s \"{serial}\" pull \"{remote}\" \"{tmp}\"", 30000); }
+            catch (Exception ex) { return "Pull failed: " + ex.Message; }
 
-        // The search is recursive because a pull of a directory recreates it under the target,
-        // e.g. tmp/Pictures/jalvatec_cam_1.jpg rather than tmp/jalvatec_cam_1.jpg.
-        var files = System.IO.Directory.EnumerateFiles(tmp, "jalvatec_cam_*.jpg", System.IO.SearchOption.AllDirectories).ToList();
-        if (files.Count == 0) return "No camera photos found on the phone. Run 'Camera capture' on the phone first.";
-        AddPhotos(files, "camera");
-        // The temp folder is removed only after AddPhotos has copied the files into app storage; a
-        // failed delete is ignored since the attachments are already saved.
-        try { System.IO.Directory.Delete(tmp, true); } catch { }
-        return $"{files.Count} camera photo(s) pulled and attached.";
+            // The search is recursive because a pull of a directory recreates it under the target,
+            // e.g. tmp/Pictures/jalvatec_cam_1.jpg rather than tmp/jalvatec_cam_1.jpg.
+            var files = System.IO.Directory.EnumerateFiles(tmp, "jalvatec_cam_*.jpg", System.IO.SearchOption.AllDirectories).ToList();
+            if (files.Count == 0) return "No camera photos found on the phone. Run 'Camera capture' on the phone first.";
+            int added = AddPhotos(files, "camera");
+            return added == files.Count ? $"{files.Count} camera photo(s) pulled and attached."
+                                        : $"{added} of {files.Count} camera photo(s) pulled and attached.";
+        }
+        finally
+        {
+            // The temp folder is removed on every way out, after AddPhotos has copied the files
+            // into app storage; a failed delete is ignored.
+            try { System.IO.Directory.Delete(tmp, true); } catch { }
+        }
     }
 
     /// <summary>Generates the certificate PDF and reloads the inspection.</summary>

@@ -60,10 +60,11 @@ namespace ValvoDex.Views
             if (dlg.ShowDialog(_owner) != true) return;
             try
             {
-                // The header carries its own CRLF; a null Score writes an empty field.
+                // The header carries its own CRLF; a null Score writes an empty field, and a score
+                // always uses a dot so the comma stays the only separator.
                 var sb = new StringBuilder("ID,Device,IMEI,Status,Grade,Score,Created\r\n");
                 foreach (var r in _rows)
-                    sb.AppendLine($"{r.Id},{Csv(r.Device)},{Csv(r.Imei)},{r.Status},{r.Grade},{r.Score},{r.Created:yyyy-MM-dd HH:mm}");
+                    sb.AppendLine($"{r.Id},{Csv(r.Device)},{Csv(r.Imei)},{r.Status},{r.Grade},{r.Score?.ToString(System.Globalization.CultureInfo.InvariantCulture)},{r.Created:yyyy-MM-dd HH:mm}");
                 File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
                 MessageBox.Show(_owner, "Exported:\n" + dlg.FileName, "Export");
             }

@@ -102,6 +102,23 @@ public class AdbTests
     }
 
     [Fact]
+    public async Task Bridge_takes_a_numeric_info_value_and_a_fractional_stress_duration()
+    {
+        TestApp.UsePhone(TestApp.PhoneWith(p =>
+        {
+            p["companion"]!["version"] = 14;
+            p["companion"]!["stress"]![0]!["duration_seconds"] = 124.6;
+        }));
+        var log = new List<string>();
+
+        var run = await TestApp.Get<BridgeService>().RunDeviceTestsAsync("R58N12ABCDE", log.Add);
+
+        Assert.Contains("info: app_version = 14", log);
+        Assert.Equal(12, run.Results.Count);
+        Assert.Equal(125, Assert.Single(run.StressTests).DurationSeconds);
+    }
+
+    [Fact]
     public async Task Pull_camera_photos_attaches_them_to_the_inspection()
     {
         var id = TestData.AddInspection();

@@ -130,11 +130,12 @@ public class InspectionTests
     }
 
     [Fact]
-    public void Certificate_of_a_long_inspection_flows_onto_more_pages()
+    public void Certificate_of_a_long_inspection_flows_onto_more_pages_and_is_signed_with_a_stored_key_when_none_is_set()
     {
         var id = TestData.AddInspection();
         using (var db = TestData.Db())
         {
+            db.AppSettings.First().CertSigningKey = null;
             for (int i = 0; i < 80; i++)
                 db.InspectionResults.Add(new InspectionResult { InspectionId = id, Category = TestCategory.Sensor, TestKey = $"s{i:D2}", TestLabel = $"Sensor {i:D2}", Result = TestResult.Pass });
             db.SaveChanges();
@@ -145,5 +146,9 @@ public class InspectionTests
         Assert.True(doc.NumberOfPages > 1);
         Assert.All(doc.GetPages(), p => Assert.Contains("Scan to verify", Words(p)));
         Assert.Contains("Sensor 79", Words(doc.GetPage(doc.NumberOfPages)));
+        using var check = TestData.Db();
+        var cert = check.Certificates.Single(c => c.InspectionId == id);
+        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(check.AppSettings.First().CertSigningKey ?? ""));
+        Assert.Equal(Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(cert.QrPayload!))), cert.QrSignature);
     }
 }

@@ -123,7 +123,7 @@ public class CertificateService
     }
 
     // ---------------- PDF ----------------
-    private static void BuildPdf(string path, Inspection insp, AppSetting? settings, string certNumber, byte[] qrPng, System.Collections.Generic.List<string> photoPaths)
+    private static void BuildPdf(string path, Inspection insp, AppSetting? settings, string certNumber, byte[] qrPng, List<string> photoPaths)
     {
         // The QuestPDF licence type is set globally before rendering; it is assigned again on
         // every call.

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.RegularExpressions;
 using ValvoDex.Models;
 
@@ -60,7 +61,7 @@ public class DeviceCaptureService
     public async Task<CapturedDevice> CaptureAsync(string serial)
     {
         var cap = new CapturedDevice();
-        var log = new System.Text.StringBuilder();
+        var log = new StringBuilder();
 
         // ---- Build properties ----
         var getprop = await SafeShell(serial, "getprop", log);
@@ -146,7 +147,7 @@ public class DeviceCaptureService
     /// <summary>Tamper / connectivity / hardware forensics — the values that go into
     /// "IMEI Status", "Knox Status" and "Battery Capacity".</summary>
     private async Task CaptureResaleAsync(string serial, CapturedDevice cap,
-                                          Func<string[], string?> P, System.Text.StringBuilder log)
+                                          Func<string[], string?> P, StringBuilder log)
     {
         // ---- Knox warranty bit ----
         var knox = P(new[] { "ro.boot.warranty_bit", "ro.warranty_bit" });
@@ -243,7 +244,7 @@ public class DeviceCaptureService
         catch { /* thermal is best-effort */ }
     }
 
-    private async Task<string?> TryImei(string serial, bool slot1, System.Text.StringBuilder log)
+    private async Task<string?> TryImei(string serial, bool slot1, StringBuilder log)
     {
         // Binder transaction codes differ between SDK levels; try both common ones.
         var txIds = slot1 ? new[] { 1, 3 } : new[] { 2, 4 };
@@ -262,13 +263,13 @@ public class DeviceCaptureService
     /// <summary>
     /// Never throws. The error is logged and "" returned so the capture continues.
     /// </summary>
-    private async Task<string> SafeShell(string serial, string cmd, System.Text.StringBuilder log)
+    private async Task<string> SafeShell(string serial, string cmd, StringBuilder log)
     {
         try { return await _adb.ShellAsync(serial, cmd); }
         catch (Exception ex) { log.AppendLine($"[shell {cmd}] {ex.Message}"); return ""; }
     }
 
-    private async Task<string> SafeRun(string args, System.Text.StringBuilder log)
+    private async Task<string> SafeRun(string args, StringBuilder log)
     {
         try { return await _adb.RunAsync(args); }
         catch (Exception ex) { log.AppendLine($"[{args}] {ex.Message}"); return ""; }
@@ -279,12 +280,12 @@ public class DeviceCaptureService
         // Takes the first integer in the output and ignores trailing newlines or text. Returns
         // null when there is none.
         var m = Regex.Match(s ?? "", @"-?\d+");
-        return m.Success && int.TryParse(m.Value, out var v) ? v : (int?)null;
+        return m.Success && int.TryParse(m.Value, out var v) ? v : null;
     }
     private static long? ParseLongSafe(string s)
     {
         var m = Regex.Match(s ?? "", @"-?\d+");
-        return m.Success && long.TryParse(m.Value, out var v) ? v : (long?)null;
+        return m.Success && long.TryParse(m.Value, out var v) ? v : null;
     }
 
     /// <summary>Total size (MB) from `df` output for the /data mount.</summary>

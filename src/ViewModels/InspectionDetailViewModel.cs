@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.IO;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
 using ValvoDex.Data;
 using ValvoDex.Models;
@@ -6,7 +8,7 @@ using ValvoDex.Services;
 
 namespace ValvoDex.ViewModels;
 
-public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public class InspectionDetailViewModel : ObservableObject
 {
     private readonly IDbContextFactory<AppDbContext> _factory;
     private readonly CertificateService _certs;
@@ -134,16 +136,16 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
     {
         using var db = _factory.CreateDbContext();
         int added = 0;
-        var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex", "attachments", InspectionId.ToString());
-        System.IO.Directory.CreateDirectory(dir);
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex", "attachments", InspectionId.ToString());
+        Directory.CreateDirectory(dir);
         foreach (var src in paths)
         {
             try
             {
                 // Each copy gets a new GUID name while keeping the source extension, so two picked
                 // files with the same name never overwrite each other.
-                var dest = System.IO.Path.Combine(dir, $"{Guid.NewGuid():N}{System.IO.Path.GetExtension(src)}");
-                System.IO.File.Copy(src, dest, true);
+                var dest = Path.Combine(dir, $"{Guid.NewGuid():N}{Path.GetExtension(src)}");
+                File.Copy(src, dest, true);
                 db.Attachments.Add(new Attachment
                 {
                     OwnerType = "inspection",
@@ -151,7 +153,7 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
                     Label = label,
                     FilePath = dest,
                     MimeType = "image",
-                    FileSize = new System.IO.FileInfo(dest).Length
+                    FileSize = new FileInfo(dest).Length
                 });
                 added++;
             }
@@ -165,7 +167,7 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
     }
 
     /// <summary>Pulls any camera photos the on-device app saved and attaches them.</summary>
-    public async System.Threading.Tasks.Task<string> PullCameraPhotosAsync()
+    public async Task<string> PullCameraPhotosAsync()
     {
         List<AdbDeviceRef> devices;
         try { devices = await _adb.ListDevicesAsync(); }
@@ -175,8 +177,8 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
 
         // Pulled files land in a fresh per-call temp folder, so the filename filter below only sees
         // this pull; photos left on the phone from an earlier pull are pulled again.
-        var tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jalvatec_cam_" + Guid.NewGuid().ToString("N"));
-        System.IO.Directory.CreateDirectory(tmp);
+        var tmp = Path.Combine(Path.GetTempPath(), "jalvatec_cam_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(tmp);
         const string remote = "/sdcard/Android/data/cc.jalvatec.inspector/files/Pictures/";
         // Quotes are stripped from the serial because it is embedded inside a quoted argument; a
         // stray quote would split the ADB command line.
@@ -188,7 +190,7 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
 
             // The search is recursive because a pull of a directory recreates it under the target,
             // e.g. tmp/Pictures/jalvatec_cam_1.jpg rather than tmp/jalvatec_cam_1.jpg.
-            var files = System.IO.Directory.EnumerateFiles(tmp, "jalvatec_cam_*.jpg", System.IO.SearchOption.AllDirectories).ToList();
+            var files = Directory.EnumerateFiles(tmp, "jalvatec_cam_*.jpg", SearchOption.AllDirectories).ToList();
             if (files.Count == 0) return "No camera photos found on the phone. Run 'Camera capture' on the phone first.";
             int added = AddPhotos(files, "camera");
             return added == files.Count ? $"{files.Count} camera photo(s) pulled and attached."
@@ -198,7 +200,7 @@ public class InspectionDetailViewModel : CommunityToolkit.Mvvm.ComponentModel.Ob
         {
             // The temp folder is removed on every way out, after AddPhotos has copied the files
             // into app storage; a failed delete is ignored.
-            try { System.IO.Directory.Delete(tmp, true); } catch { }
+            try { Directory.Delete(tmp, true); } catch { }
         }
     }
 

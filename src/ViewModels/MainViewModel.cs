@@ -1,11 +1,12 @@
 using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
 using ValvoDex.Data;
 using ValvoDex.Models;
 
 namespace ValvoDex.ViewModels;
 
-public class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public class MainViewModel : ObservableObject
 {
     private readonly IDbContextFactory<AppDbContext> _factory;
 

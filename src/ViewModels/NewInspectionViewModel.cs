@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
 using ValvoDex.Data;
 using ValvoDex.Models;
@@ -8,7 +9,7 @@ namespace ValvoDex.ViewModels;
 /// <summary>
 /// Detect → run the companion app's tests → save: one device and one scored inspection.
 /// </summary>
-public class NewInspectionViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public class NewInspectionViewModel : ObservableObject
 {
     private readonly IDbContextFactory<AppDbContext> _factory;
     private readonly DeviceCaptureService _capture;

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using ValvoDex.Services;
 
 namespace ValvoDex.Models;
 
@@ -36,10 +37,10 @@ public class FaultPrediction
     public string? Recommendation { get; set; }
 
     /// <summary>
-    /// Should match FaultEngine.Version so stored rows show which rule set produced them.
+    /// Defaults to FaultEngine.Version so stored rows show which rule set produced them.
     /// </summary>
     [MaxLength(20)]
-    public string EngineVersion { get; set; } = "rules-1.0";
+    public string EngineVersion { get; set; } = FaultEngine.Version;
 
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }

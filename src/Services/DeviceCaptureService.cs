@@ -166,11 +166,11 @@ public class DeviceCaptureService
         // Zero, negative or unreadable counts leave BatteryCycleCount unset.
         if (cycles is > 0) cap.BatteryCycleCount = cycles;
         var full = ParseLongSafe(await SafeShell(serial, "cat /sys/class/power_supply/battery/charge_full", log));
-        var designP = ParseLongSafe(await SafeShell(serial, "cat /sys/class/power_supply/battery/charge_full_design", log));
+        var design = ParseLongSafe(await SafeShell(serial, "cat /sys/class/power_supply/battery/charge_full_design", log));
         // Health is full charge over design capacity, for example 3800000 / 4000000 = 95%.
         // batt_capacity is used only when either reading is missing, and only within 1–100.
-        if (full is > 0 && designP is > 0)
-            cap.BatteryHealthPct = (int)Math.Round(100.0 * full.Value / designP.Value);
+        if (full is > 0 && design is > 0)
+            cap.BatteryHealthPct = (int)Math.Round(100.0 * full.Value / design.Value);
         else
         {
             var pct = ParseIntSafe(await SafeShell(serial, "cat /sys/class/power_supply/battery/batt_capacity", log));

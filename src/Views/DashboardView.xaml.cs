@@ -43,7 +43,7 @@ public partial class DashboardView : UserControl
             // The count is taken after the new backup is written, so it includes the one just
             // created.
             var count = backups.ListBackups().Count;
-            MessageBox.Show(_owner, $"Backup created:\n{path}\n\n{count} backup(s) kept (most recent 10).",
+            MessageBox.Show(_owner, $"Backup created:\n{path}\n\n{count} backup(s) kept (most recent {BackupService.KeepLast}).",
                 "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)

@@ -32,7 +32,7 @@ namespace ValvoDex.Views
             // An empty score list would make Average throw, so a dash is shown instead.
             AvgScore.Text = scores.Count > 0 ? Math.Round(scores.Average(), 1).ToString() : "—";
             var certified = rows.Count(i => i.Status.ToString() == "Certified");
-            CertRate.Text = certified.ToString();
+            CertifiedCount.Text = certified.ToString();
             string[] grades = { "A+", "A", "B", "C", "D" };
             // The denominator counts every non-empty grade, including grades outside the five
             // listed, so the bar fractions may sum to less than 1.

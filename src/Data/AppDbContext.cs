@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using ValvoDex.Models;
-using ValvoDex.Services;
 
 namespace ValvoDex.Data;
 

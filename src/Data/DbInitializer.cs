@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using ValvoDex.Models;
 using ValvoDex.Services;
 

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using ValvoDex.Data;
 using ValvoDex.Models;
 using Microsoft.EntityFrameworkCore;

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
 using ValvoDex.Data;
-using ValvoDex.Models;
 
 namespace ValvoDex.ViewModels;
 

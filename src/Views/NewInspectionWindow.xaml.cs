@@ -1,10 +1,7 @@
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using ValvoDex.Data;
 using ValvoDex.Models;
 using ValvoDex.ViewModels;
-using WpfColor = System.Windows.Media.Color;
 
 namespace ValvoDex.Views
 {

@@ -15,12 +15,13 @@ public static class AppServices
     public static string DataDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex");
 
+    public static string DbPath => Path.Combine(DataDir, "jalvatec.db");
+
     public static ServiceProvider Build()
     {
         Directory.CreateDirectory(DataDir);
-        var dbPath = Path.Combine(DataDir, "jalvatec.db");
         var s = new ServiceCollection();
-        s.AddDbContextFactory<AppDbContext>(o => o.UseSqlite($"Data Source={dbPath}"));
+        s.AddDbContextFactory<AppDbContext>(o => o.UseSqlite($"Data Source={DbPath}"));
         s.AddSingleton<AuthService>();
         s.AddSingleton<CertificateService>();
         s.AddSingleton<BackupService>();

@@ -15,9 +15,8 @@ public class BackupService
 
     public BackupService()
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex");
-        _dbPath = Path.Combine(folder, "jalvatec.db");
-        _backupDir = Path.Combine(folder, "Backups");
+        _dbPath = AppServices.DbPath;
+        _backupDir = Path.Combine(AppServices.DataDir, "Backups");
         // The folder must exist before backups are listed or written.
         Directory.CreateDirectory(_backupDir);
     }

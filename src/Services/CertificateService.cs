@@ -67,7 +67,7 @@ public class CertificateService
         byte[] qrPng = MakeQr(payload + "|sig=" + signature);
 
         // Paths
-        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex", "certificates");
+        string root = Path.Combine(AppServices.DataDir, "certificates");
         Directory.CreateDirectory(root);
         string qrPath = Path.Combine(root, certNumber + "_qr.png");
         File.WriteAllBytes(qrPath, qrPng);

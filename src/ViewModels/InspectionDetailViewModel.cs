@@ -136,7 +136,7 @@ public class InspectionDetailViewModel : ObservableObject
     {
         using var db = _factory.CreateDbContext();
         int added = 0;
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValvoDex", "attachments", InspectionId.ToString());
+        var dir = Path.Combine(AppServices.DataDir, "attachments", InspectionId.ToString());
         Directory.CreateDirectory(dir);
         foreach (var src in paths)
         {
